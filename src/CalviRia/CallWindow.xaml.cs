@@ -1,0 +1,99 @@
+using CalviRia.Constants;
+using CalviRia.Notification;
+using CalviRia.WebView;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Unicode;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CalviRia
+{
+    /// <summary>
+    /// CallWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class CallWindow : WebViewWindow
+    {
+        public readonly string spaceId;
+
+        /// <summary>
+        /// Each constructor loads a different call route under the asset origin. The window closes
+        /// when the page raises WindowContext.Closed.
+        /// </summary>
+        public CallWindow(CallParams callParams)
+        {
+            Setup($"call/s/{callParams.spaceId}");
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+        public CallWindow(SpotCallParams spotCallParams)
+        {
+            Setup($"call/sp/r?spaceId={spotCallParams.spaceId}&spotId={spotCallParams.spotId}&callerName={spotCallParams.callerName}");
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+
+        public CallWindow(OutgoingCallParams outgoingCallParams)
+        {
+            Setup($"call/sp/p?spaceId={outgoingCallParams.spaceId}&target={outgoingCallParams.target}");
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+
+        public CallWindow(IssueOutgoingCallParams issueOutgoingCallParams)
+        {
+            Setup($"call/v2/spots/prepare/contexts/issues/{issueOutgoingCallParams.issueId}");
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+        
+        public CallWindow(JoinSpotCallV2Params joinSpotV2CallParams)
+        {
+            Setup($"call/v2/spots/{joinSpotV2CallParams.spotId}/join");
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Chooses the route from the payload type.
+        /// </summary>
+        public CallWindow(CallPayload payload)
+        {
+            switch (payload)
+            {
+                case SpaceIncomingCallPayload spacePayload:
+                    // The tracking id and token travel in the route so the page can answer that
+                    // specific notification.
+                    Setup($"call/s/{spacePayload.spaceId}/i/{spacePayload.notificationTrackingId}?t={spacePayload.notificationToken}");
+                    break;
+                case SpotIncomingCallPayload payload_:
+                    Setup($"call/sp/r?spaceId={payload_.spaceId}&spotId={payload_.spotId}&callerName={payload_.callerName}");
+                    break;
+                case IncomingSpotCallV2Payload payload_:
+                    // The V2 route carries the title and caller name as query values for display.
+                    Setup($"call/v2/spots/{payload_.spotId}/response?title={payload_.spotTitle}&callerName={payload_.callerName}");
+                    break;
+            }
+            WindowContext.Closed += (s, e) =>
+            {
+                Close();
+            };
+            InitializeComponent();
+        }
+    }
+}

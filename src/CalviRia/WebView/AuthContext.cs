@@ -1,0 +1,50 @@
+using CalviRia.Auth;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Unicode;
+using System.Threading.Tasks;
+
+namespace CalviRia.WebView
+{
+    /// <summary>
+    /// Exposed to the page as the "auth" host object.
+    /// </summary>
+    public class AuthContext
+    {
+        public string? GetUser()
+        {
+            if (Client.Account == null) return null;
+            Account account = Client.Account;
+            JsonSerializerOptions options = new JsonSerializerOptions();
+            options.Encoder = JavaScriptEncoder.Create(UnicodeRanges.All);
+            return JsonSerializer.Serialize(account, options);
+        }
+
+        public async Task<string?> GetAccessToken()
+        {
+            // Any failure returns null, so the page sees null rather than a rejected promise.
+            try
+            {
+                IdentityModel.OidcClient.Results.RefreshTokenResult result = await Client.TokenResultTask();
+                return result.AccessToken;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// async void: the page cannot wait for logout to finish.
+        /// </summary>
+        public async void Logout()
+        {
+            await Client.LogoutAsync();
+        }
+        
+        public async Task UpdateUserInfo()
+        {
+            await Client.UpdateUserInfo();
+        }
+    }
+}
