@@ -2,10 +2,6 @@ namespace CalviRia;
 
 public partial class App : Application
 {
-    MainWindow? _mainWindow;
-    private readonly CalviRia.Notification.Receiver _receiver = new CalviRia.Notification.Receiver();
-    private readonly ToastNotifier _notifier = global::Windows.UI.Notifications.ToastNotificationManager.CreateToastNotifier();
-
     public App()
     {
         CalviRia.Telemetry.CrashReporter.Init();
@@ -16,6 +12,9 @@ public partial class App : Application
         // here instead of being lost.
         ToastNotificationManagerCompat.OnActivated += toastArgs => { };
 
+        // On logout every open window is closed, including call windows. The main window then
+        // reopens, and StartWindow asks for sign-in again while Client reports not
+        // authenticated.
         CalviRia.Auth.Client.Logouted += (s, e) =>
         {
             // The windows are copied first because the new window is added to
@@ -65,27 +64,22 @@ public partial class App : Application
             }));
         }
 
-    private void _receiver_PushReceived(object? sender, Notification.Payload e)
-    {
-        // Push events may arrive off the UI thread, and windows and toasts must be created on the
-        // dispatcher.
-        Dispatcher.BeginInvoke(new Action(() =>
-        {
-            switch (e)
-            {
-                case Notification.CallPayload a:
-                    StartIncomingCallWindow(a);
-                    break;
-                case Notification.IssuePayload a:
-                    ShowIssueNotification(a);
-                    break;
-            }
-        }));
-    }
-
+    /// <summary>
+    /// A push launch shows only the call toast or issue toast with no main window. An
+    /// app-notification launch does nothing here. Any other launch opens the main window.
+    /// </summary>
     protected async override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // A second launch hands its activation to the running instance, which raises Activated
+        // there, and ends.
+        var mainInstance = AppInstance.FindOrRegisterForKey("CalviRia");
+        if (!mainInstance.IsCurrent)
+        {
+            await mainInstance.RedirectActivationToAsync(AppInstance.GetCurrent().GetActivatedEventArgs());
+            Shutdown();
+            return;
+        }
         // Auth must be loaded before StartWindow checks IsAuthenticated.
         await CalviRia.Auth.Client.Setup();
         var args = AppInstance.GetCurrent().GetActivatedEventArgs();
@@ -153,8 +147,14 @@ public partial class App : Application
         window.Focus();
     }
 
+    /// <summary>
+    /// Shows a looping ringtone toast grouped by tracking id and reports ringing. After 30
+    /// seconds with no answer it becomes a missed-call toast. Only Space and Spot payloads
+    /// report answer, missed and reject. IncomingSpotCallV2Payload reports ringing only.
+    /// </summary>
     private void StartIncomingCallWindow(Notification.CallPayload callPayload)
     {
+        // Unknown payload types and null names give an empty first line.
         var title = callPayload switch
         {
             Notification.SpaceIncomingCallPayload spaceIncomingCallPayload => spaceIncomingCallPayload.spaceName ?? "",
@@ -187,7 +187,10 @@ public partial class App : Application
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         timer.Tick += (_, __) =>
         {
+            // Stopping first makes Tick run only once.
             timer.Stop();
+            // Hiding raises Dismissed with ApplicationHidden rather than UserCanceled, so a
+            // timeout never posts a reject.
             _notifier.Hide(incomingCallNotification);
 
             var missedCallNotification = ToToastNotification(new AppNotificationBuilder()
@@ -211,6 +214,8 @@ public partial class App : Application
         {
             // Stopping the timer keeps an answered call from also being reported as missed.
             timer.Stop();
+            // The window is created through the Dispatcher because this event is raised by the
+            // toast system.
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 var window = new CallWindow(callPayload);
@@ -251,6 +256,7 @@ public partial class App : Application
 
     private void ShowIssueNotification(Notification.IssuePayload issuePayload)
     {
+        // Unknown issue types leave the third line empty.
         var message = issuePayload switch
         {
             Notification.SpaceIssueMemberAddedPayload a => a.createdBy + "から関係者に追加されました",
@@ -278,6 +284,8 @@ public partial class App : Application
             }
             else
             {
+                // A minimized window is restored before activation so the navigated page
+                // becomes visible.
                 if (_mainWindow.WindowState == WindowState.Minimized)
                 {
                     _mainWindow.WindowState = WindowState.Normal;
@@ -320,10 +328,5 @@ public partial class App : Application
         toastXml.LoadXml(e.Payload);
         var notification = new ToastNotification(toastXml);
         return notification;
-    }
-
-    protected override void OnExit(ExitEventArgs e)
-    {
-        base.OnExit(e);
     }
 }

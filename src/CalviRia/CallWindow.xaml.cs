@@ -1,4 +1,3 @@
-using CalviRia.Constants;
 using CalviRia.Notification;
 using CalviRia.WebView;
 using System.Text.Encodings.Web;
@@ -22,7 +21,10 @@ namespace CalviRia
         /// </summary>
         public CallWindow(CallParams callParams)
         {
+            // Each constructor calls Setup before subscribing to WindowContext; Setup returns at its
+            // first await, so navigation finishes later.
             Setup($"call/s/{callParams.spaceId}");
+            // When the page closes the call, the window closes with it.
             WindowContext.Closed += (s, e) =>
             {
                 Close();
@@ -31,6 +33,7 @@ namespace CalviRia
         }
         public CallWindow(SpotCallParams spotCallParams)
         {
+            // Query values are inserted unescaped, so a callerName containing & or # changes the URL.
             Setup($"call/sp/r?spaceId={spotCallParams.spaceId}&spotId={spotCallParams.spotId}&callerName={spotCallParams.callerName}");
             WindowContext.Closed += (s, e) =>
             {
@@ -74,6 +77,7 @@ namespace CalviRia
         /// </summary>
         public CallWindow(CallPayload payload)
         {
+            // Payload types not listed here get no Setup call, so the window shows no page.
             switch (payload)
             {
                 case SpaceIncomingCallPayload spacePayload:

@@ -1,6 +1,5 @@
 using Microsoft.Web.WebView2.Core;
 using CalviRia.Auth;
-using CalviRia.Constants;
 using CalviRia.WebView;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -24,6 +23,8 @@ namespace CalviRia
         public MainWindow(string path = "")
         {
             Setup(path);
+            // Every call kind the page starts opens its own window; MainWindow does not keep track of
+            // them.
             WindowContext.CallStarted += (s, e) =>
             {
                 CallWindow callWindow = new CallWindow(e);

@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -8,6 +9,8 @@ namespace CalviRia.WebView
     /// Exposed to the page as the "api" host object. JsonInclude is needed because System.Text.Json
     /// skips fields by default.
     /// </summary>
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    [ComVisible(true)]
     public class APIContext
     {
         /// <summary>

@@ -1,4 +1,5 @@
 using CalviRia.Auth;
+using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
@@ -9,8 +10,11 @@ namespace CalviRia.WebView
     /// <summary>
     /// Exposed to the page as the "auth" host object.
     /// </summary>
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    [ComVisible(true)]
     public class AuthContext
     {
+        // idTokenをそのまま返さず、扱いやすい account object にして返す
         public string? GetUser()
         {
             if (Client.Account == null) return null;
@@ -25,7 +29,7 @@ namespace CalviRia.WebView
             // Any failure returns null, so the page sees null rather than a rejected promise.
             try
             {
-                IdentityModel.OidcClient.Results.RefreshTokenResult result = await Client.TokenResultTask();
+                Duende.IdentityModel.OidcClient.Results.RefreshTokenResult result = await Client.TokenResultTask();
                 return result.AccessToken;
             }
             catch

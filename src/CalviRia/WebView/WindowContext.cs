@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace CalviRia.WebView
 {
@@ -8,6 +9,8 @@ namespace CalviRia.WebView
     /// Bridge object that the embedded web page calls into. Each call method only raises an event,
     /// so the host decides what actually happens. If nothing is subscribed, the call does nothing.
     /// </summary>
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    [ComVisible(true)]
     public class WindowContext {
         public event EventHandler? Closed;
         public event EventHandler<CallParams>? CallStarted;
