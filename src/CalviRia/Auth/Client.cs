@@ -138,15 +138,17 @@ namespace CalviRia.Auth
             {
                 await _oidcClient!.LogoutAsync(new LogoutRequest { IdTokenHint = _identityToken });
             }
-            finally
+            catch
             {
-                _refreshToken = null;
-                _identityToken = null;
-                _tokenResultTask = null;
-                File.Delete(TokenPath);
-                Account = null;
-                Logouted?.Invoke(null, EventArgs.Empty);
+                // The page's Logout can't wait for this, so a provider without a logout endpoint
+                // still ends the session here instead of bringing the app down.
             }
+            _refreshToken = null;
+            _identityToken = null;
+            _tokenResultTask = null;
+            File.Delete(TokenPath);
+            Account = null;
+            Logouted?.Invoke(null, EventArgs.Empty);
         }
 
         private static void SaveRefreshToken()
