@@ -58,9 +58,8 @@ namespace CalviRia.Auth
             }
             catch
             {
-                // A saved token that no longer refreshes leaves the user signed out, so the start
-                // shows sign-in.
-                Account = null;
+                // A saved token that no longer refreshes leaves the user signed out (UpdateUserInfo
+                // sets Account last), so the start shows sign-in.
                 return;
             }
             Logined?.Invoke(null, EventArgs.Empty);
