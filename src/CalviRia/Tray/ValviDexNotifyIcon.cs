@@ -47,8 +47,11 @@ namespace CalviRia.Tray
 
         protected override void Dispose(bool disposing)
         {
-            // Only the container is disposed here; the TaskbarIcon field is not disposed by this
-            // method.
+            // The TaskbarIcon is disposed with the container, so no tray icon is left behind.
+            if (disposing)
+            {
+                icon.Dispose();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();
