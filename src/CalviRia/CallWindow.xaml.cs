@@ -33,8 +33,8 @@ namespace CalviRia
         }
         public CallWindow(SpotCallParams spotCallParams)
         {
-            // Query values are inserted unescaped, so a callerName containing & or # changes the URL.
-            Setup($"call/sp/r?spaceId={spotCallParams.spaceId}&spotId={spotCallParams.spotId}&callerName={spotCallParams.callerName}");
+            // The caller name is escaped, so an & or # in it can't change the URL.
+            Setup($"call/sp/r?spaceId={spotCallParams.spaceId}&spotId={spotCallParams.spotId}&callerName={Uri.EscapeDataString(spotCallParams.callerName ?? "")}");
             WindowContext.Closed += (s, e) =>
             {
                 Close();
@@ -86,11 +86,11 @@ namespace CalviRia
                     Setup($"call/s/{spacePayload.spaceId}/i/{spacePayload.notificationTrackingId}?t={spacePayload.notificationToken}");
                     break;
                 case SpotIncomingCallPayload payload_:
-                    Setup($"call/sp/r?spaceId={payload_.spaceId}&spotId={payload_.spotId}&callerName={payload_.callerName}");
+                    Setup($"call/sp/r?spaceId={payload_.spaceId}&spotId={payload_.spotId}&callerName={Uri.EscapeDataString(payload_.callerName ?? "")}");
                     break;
                 case IncomingSpotCallV2Payload payload_:
                     // The V2 route carries the title and caller name as query values for display.
-                    Setup($"call/v2/spots/{payload_.spotId}/response?title={payload_.spotTitle}&callerName={payload_.callerName}");
+                    Setup($"call/v2/spots/{payload_.spotId}/response?title={Uri.EscapeDataString(payload_.spotTitle ?? "")}&callerName={Uri.EscapeDataString(payload_.callerName ?? "")}");
                     break;
             }
             WindowContext.Closed += (s, e) =>
