@@ -69,9 +69,9 @@ namespace CalviRia.Auth
             }
             catch
             {
-                // Fallback when shell execution fails: quotes become %22 and & is escaped as ^& so
-                // cmd doesn't split the URL at its query separators.
-                var startupInfo = new ProcessStartInfo("cmd", $"/c start \"\" \"{url.Replace("\"", "%22").Replace("&", "^&")}\"")
+                // Fallback when shell execution fails: quotes become %22, and the quoted URL keeps
+                // cmd from splitting it at its query separators.
+                var startupInfo = new ProcessStartInfo("cmd", $"/c start \"\" \"{url.Replace("\"", "%22")}\"")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false
