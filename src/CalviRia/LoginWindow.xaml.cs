@@ -70,7 +70,10 @@ public partial class LoginWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
-        // Closing the window stops a pending browser login from waiting forever.
-        _loginCts?.Cancel();
+        // Closing the window stops a pending browser login from waiting forever. The source is
+        // cleared first, so the pending call sees the close and discards its result.
+        var cts = _loginCts;
+        _loginCts = null;
+        cts?.Cancel();
     }
 }
