@@ -47,13 +47,11 @@ namespace CalviRia.Tray
 
         protected override void Dispose(bool disposing)
         {
-            // The TaskbarIcon is disposed with the container, so no tray icon is left behind.
-            if (disposing)
-            {
-                icon.Dispose();
-            }
+            // The TaskbarIcon is disposed with the container, which both constructors create, so
+            // no tray icon is left behind.
             if (disposing && (components != null))
             {
+                icon.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);
