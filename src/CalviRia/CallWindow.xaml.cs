@@ -85,12 +85,12 @@ namespace CalviRia
                     // specific notification.
                     Setup($"call/s/{spacePayload.spaceId}/i/{spacePayload.notificationTrackingId}?t={spacePayload.notificationToken}");
                     break;
-                case SpotIncomingCallPayload payload_:
-                    Setup($"call/sp/r?spaceId={payload_.spaceId}&spotId={payload_.spotId}&callerName={Uri.EscapeDataString(payload_.callerName ?? "")}");
+                case SpotIncomingCallPayload spotPayload:
+                    Setup($"call/sp/r?spaceId={spotPayload.spaceId}&spotId={spotPayload.spotId}&callerName={Uri.EscapeDataString(spotPayload.callerName ?? "")}");
                     break;
-                case IncomingSpotCallV2Payload payload_:
+                case IncomingSpotCallV2Payload spotV2Payload:
                     // The V2 route carries the title and caller name as query values for display.
-                    Setup($"call/v2/spots/{payload_.spotId}/response?title={Uri.EscapeDataString(payload_.spotTitle ?? "")}&callerName={Uri.EscapeDataString(payload_.callerName ?? "")}");
+                    Setup($"call/v2/spots/{spotV2Payload.spotId}/response?title={Uri.EscapeDataString(spotV2Payload.spotTitle ?? "")}&callerName={Uri.EscapeDataString(spotV2Payload.callerName ?? "")}");
                     break;
             }
             WindowContext.Closed += (s, e) =>
