@@ -29,7 +29,7 @@ namespace CalviRia.Tray
             icon.ContextMenu = new ContextMenu();
             icon.ContextMenu.Items.Add(OpenMenuItem);
             icon.ContextMenu.Items.Add(ExitMenuItem);
-            icon.ToolTipText = $"v5";
+            icon.ToolTipText = "v5";
 
             OpenMenuItem.Click += (s, e) => OpenClicked?.Invoke(this, e);
             ExitMenuItem.Click += (s, e) => ExitClicked?.Invoke(this, e);
