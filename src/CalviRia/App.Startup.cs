@@ -322,11 +322,10 @@ public partial class App : Application
     /// The App SDK builder is used only to produce XML; the toast is shown with the classic
     /// notifier, so it can be hidden and its events handled here.
     /// </summary>
-    private static ToastNotification ToToastNotification(Microsoft.Windows.AppNotifications.AppNotification e)
+    private static ToastNotification ToToastNotification(Microsoft.Windows.AppNotifications.AppNotification appNotification)
     {
         global::Windows.Data.Xml.Dom.XmlDocument toastXml = new global::Windows.Data.Xml.Dom.XmlDocument();
-        toastXml.LoadXml(e.Payload);
-        var notification = new ToastNotification(toastXml);
-        return notification;
+        toastXml.LoadXml(appNotification.Payload);
+        return new ToastNotification(toastXml);
     }
 }
