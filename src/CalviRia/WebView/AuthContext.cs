@@ -18,10 +18,9 @@ namespace CalviRia.WebView
         public string? GetUser()
         {
             if (Client.Account == null) return null;
-            Account account = Client.Account;
             JsonSerializerOptions options = new JsonSerializerOptions();
             options.Encoder = JavaScriptEncoder.Create(UnicodeRanges.All);
-            return JsonSerializer.Serialize(account, options);
+            return JsonSerializer.Serialize(Client.Account, options);
         }
 
         public async Task<string?> GetAccessToken()
