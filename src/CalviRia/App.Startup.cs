@@ -233,7 +233,7 @@ public partial class App : Application
 
         incomingCallNotification.Dismissed += (_, e) =>
         {
-            timer?.Stop();
+            timer.Stop();
 
             // Only a user dismissal counts as reject; timeouts and app hides do not report
             // anything.
